@@ -88,6 +88,8 @@ namespace Autodesk.Navisworks.Api
         // file opened names the document.
         public Model AppendFile(string path)
         {
+            // The host hands on full paths.
+            path = Path.GetFullPath(path);
             Model model = new Model(path);
             Models.Add(model);
             if (FileName.Length == 0)

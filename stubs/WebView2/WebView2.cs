@@ -3,7 +3,6 @@
 // status and title, and its own boxes and buttons play the page's part, posting messages and
 // following links, with a box where each message posted to the page appears.
 using System;
-using System.Drawing;
 using System.IO;
 using System.Net;
 using System.Net.Http;
