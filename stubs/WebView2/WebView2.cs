@@ -6,6 +6,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -145,11 +146,10 @@ namespace Microsoft.Web.WebView2.Core
             }
             catch (Exception ex)
             {
-                WebException web = ex.InnerException as WebException;
-                done.WebErrorStatus = web == null ? CoreWebView2WebErrorStatus.Unknown
-                    : web.Status == WebExceptionStatus.NameResolutionFailure ? CoreWebView2WebErrorStatus.HostNameNotResolved
-                    : web.Status == WebExceptionStatus.ConnectFailure ? CoreWebView2WebErrorStatus.CannotConnect
-                    : CoreWebView2WebErrorStatus.Unknown;
+                SocketException socket = ex.InnerException as SocketException;
+                done.WebErrorStatus = socket == null ? CoreWebView2WebErrorStatus.Unknown
+                    : socket.SocketErrorCode == SocketError.HostNotFound ? CoreWebView2WebErrorStatus.HostNameNotResolved
+                    : CoreWebView2WebErrorStatus.CannotConnect;
             }
             Source = uri;
             DocumentTitle = title;
