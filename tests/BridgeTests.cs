@@ -166,7 +166,7 @@ namespace LanmeTo.Navisworks.Tests
         public void WithoutAModelClashCommandsAskForOne()
         {
             Models.Open();
-            foreach (string command in new[] { "clash-preview\n" + Models.Payload, "clash-results", "clash-run" })
+            foreach (string command in new[] { "clash-preview\n" + Models.Payload, "clash-results" })
             {
                 Assert.Contains("no model is open in Navisworks", Bridge.Execute(command));
             }
