@@ -86,19 +86,17 @@ namespace Autodesk.Navisworks.Api
 
         // The stand-in's own: reads a model file into the document as one more model. The first
         // file opened names the document.
-        public Model AppendFile(string path)
+        public void AppendFile(string path)
         {
             // The host hands on full paths.
             path = Path.GetFullPath(path);
-            Model model = new Model(path);
-            Models.Add(model);
+            Models.Add(new Model(path));
             if (FileName.Length == 0)
             {
                 FileName = path;
                 Title = Path.GetFileName(path);
                 FileNameChanged?.Invoke(this, EventArgs.Empty);
             }
-            return model;
         }
     }
 
