@@ -504,10 +504,10 @@ namespace LanmeTo.Navisworks
         if (setA == null || setB == null)
         {
           // When applying, both sets must already exist in the document. In a dry run, a set
-          // defined in this payload counts as about to be created. Such a test is reported as new
-          // or changed without being compared.
+          // missing from the document but defined in this payload counts as about to be created.
+          // Such a test is reported as new or changed without being compared.
           if (apply) { status = "skipped"; problem = "set-missing"; }
-          else if (!defined.Contains(spec.A) || !defined.Contains(spec.B)) { status = "skipped"; problem = "set-missing"; }
+          else if ((setA == null && !defined.Contains(spec.A)) || (setB == null && !defined.Contains(spec.B))) { status = "skipped"; problem = "set-missing"; }
           else status = existing == null ? "new" : "changed";
         }
         else

@@ -59,6 +59,12 @@ namespace LanmeTo.Navisworks.Tests
                 + ",\"tests\":[{\"key\":\"BT1\",\"name\":\"BT1 Walls x Pipes\",\"status\":\"new\",\"problem\":\"\"}]", plan);
             Assert.Empty(document.SelectionSets.RootItem.Children);
             Assert.Empty(document.GetClash().TestsData.Value.TestsRoot.Children);
+
+            // A set already in the document counts as found, though the payload leaves it out.
+            string walls = "S\tS1\tS1 · Walls\t*\tcid=-2000011\n";
+            Bridge.Execute("clash-apply\nLANMETO-CLASH 1\n" + walls);
+            Assert.Contains("\"key\":\"BT1\",\"name\":\"BT1 Walls x Pipes\",\"status\":\"new\",\"problem\":\"\"",
+                Bridge.Execute("clash-preview\n" + Models.Payload.Replace(walls, "")));
         }
 
         [Fact]
