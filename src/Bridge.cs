@@ -162,10 +162,10 @@ namespace LanmeTo.Navisworks
                         // to the unknown-command error.
                         if (verb.StartsWith("log ", StringComparison.Ordinal))
                         {
-                            string lev = verb.Substring(4).Trim();
-                            if (LogToken.IsMatch(lev))
+                            string token = verb.Substring(4).Trim();
+                            if (LogToken.IsMatch(token))
                             {
-                                Log.Info("page " + lev);
+                                Log.Info("page " + token);
                             }
                             // Null means no reply: a log line is never answered, even when its
                             // token was rejected.
