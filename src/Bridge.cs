@@ -211,10 +211,8 @@ namespace LanmeTo.Navisworks
                 return "null";
             }
             List<string> models = new List<string>();
-            System.Collections.IEnumerator it = doc.Models.GetEnumerator();
-            while (it.MoveNext())
+            foreach (Nav.Model m in doc.Models)
             {
-                Nav.Model m = (Nav.Model)it.Current;
                 string file;
                 try
                 {
