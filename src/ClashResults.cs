@@ -45,8 +45,8 @@ namespace LanmeTo.Navisworks
                 int n;
                 return counts.TryGetValue(s, out n) ? n : 0;
             }
-            // The test itself is read as a group, and only its children are counted.
-            foreach (Nav.SavedItem child in ((Nav.GroupItem)t).Children)
+            // Only the test's children, its results and result groups, are counted.
+            foreach (Nav.SavedItem child in t.Children)
             {
                 Count(child, counts);
             }
