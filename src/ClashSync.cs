@@ -452,11 +452,11 @@ namespace LanmeTo.Navisworks
       foreach (var spec in payload.Sets)
       {
         var missing = new List<string>();
-        int scN;
-        var search = BuildSearch(doc, spec, missing, out scN);
+        int scopeCount;
+        var search = BuildSearch(doc, spec, missing, out scopeCount);
         // A scope that matched no model leaves an empty selection. The search is not run and the
         // count is 0.
-        int count = spec.Scope != null && scN == 0 ? 0 : search.FindAll(doc, false).Count;
+        int count = spec.Scope != null && scopeCount == 0 ? 0 : search.FindAll(doc, false).Count;
         var existing = FindSet(folder, spec.Key);
         string status;
         if (existing == null) status = "new";
@@ -478,7 +478,7 @@ namespace LanmeTo.Navisworks
           folder = FindFolder(doc);
         }
         setRows.Add("{\"key\":" + Json.Str(spec.Key) + ",\"name\":" + Json.Str(spec.Name)
-          + ",\"status\":" + Json.Str(status) + ",\"items\":" + count + ",\"scope\":" + scN
+          + ",\"status\":" + Json.Str(status) + ",\"items\":" + count + ",\"scope\":" + scopeCount
           + ",\"missing\":" + Json.Arr(missing) + "}");
       }
 
