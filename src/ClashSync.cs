@@ -484,7 +484,7 @@ namespace LanmeTo.Navisworks
 
       var testRows = new List<string>();
       bool rulesOk = true;
-      bool created = false;
+      bool testsChanged = false;
       var tests = new Dictionary<string, ClashTest>();
       foreach (var t in LanmeToTests(doc))
       {
@@ -497,7 +497,7 @@ namespace LanmeTo.Navisworks
       {
         tests.TryGetValue(spec.Key, out var existing);
         // Bu çalıştırmada test eklendi ya da düzenlendiyse eski nesne yeniden bulunur.
-        if (created && existing != null) existing = FindTest(doc, spec.Key);
+        if (testsChanged && existing != null) existing = FindTest(doc, spec.Key);
         var setA = FindSet(folder, spec.A);
         var setB = FindSet(folder, spec.B);
         string status, problem = "";
@@ -521,11 +521,11 @@ namespace LanmeTo.Navisworks
             if (existing == null)
             {
               clash.TestsAddCopy(clash.Value.TestsRoot, wanted);
-              created = true;
+              testsChanged = true;
             }
             else if (status == "changed")
             {
-              created = true;
+              testsChanged = true;
               clash.TestsEditTestFromCopy(existing, wanted);
               var now = FindTest(doc, spec.Key);
               // The name is checked on the edited test and set separately if it still differs from
